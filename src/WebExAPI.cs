@@ -7,7 +7,6 @@ using System.Security;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System.Net.Security;
-using SO_Zimbra_Library_2;
 
 
 namespace DravoFen

@@ -572,7 +572,7 @@ namespace DravoFen
                 timezone = XML_and_Enum_Helpers.StringValue_FromEnum(timeZone),
                 settings = new MeetingRequestSettings
                 {
-                    join_before_host = "true"
+                    join_before_host = JoinBeforeHost.ToString().ToLower()
                 }
             };
 
@@ -610,7 +610,7 @@ namespace DravoFen
                 start_time = zoomDateTime.Datetime,
                 timezone = XML_and_Enum_Helpers.StringValue_FromEnum(timeZone),
                 settings = new MeetingRequestSettings {
-                    join_before_host = "true"
+                    join_before_host = JoinBeforeHost.ToString().ToLower()
                 }
             };
 
