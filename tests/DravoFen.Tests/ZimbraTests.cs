@@ -78,6 +78,7 @@ namespace DravoFen.Tests
             string path = Path.Combine(Path.GetTempPath(), "report-" + Guid.NewGuid().ToString("N") + ".txt");
             File.WriteAllText(path, "figures");
             string fileId = zimbra.upload_File(path, alice);
+            File.Delete(path);
 
             Assert.True(zimbra.send_Email(Message(new[] { fileId }, new Email { address = "bob@mail.test" }, new Email { address = "carol@mail.test", addressType = Email.AddressType.cc }), alice));
             ZimbraStub.Message received = standIn.Server.Zimbra.Accounts["bob@mail.test"].Inbox.Last();
@@ -102,6 +103,7 @@ namespace DravoFen.Tests
             zimbra.upload_FileAsync(path, SignIn("alice@mail.test"));
 
             Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
+            File.Delete(path);
             Assert.True(progressEvents > 0);
             Assert.True(standIn.Server.Zimbra.Uploads.ContainsKey(fileId));
         }
