@@ -40,6 +40,7 @@ namespace DravoFen.Stubs
         public Dictionary<string, Meeting> Meetings = new Dictionary<string, Meeting>();
         private string apiKey;
         private string apiSecret;
+        private const string TimeFormat = "yyyy-MM-ddTHH:mm:ssZ";
         private long nextMeetingId = 81000000001;
         private object sync = new object();
         private static readonly string[] updatable = { "topic", "password", "option_start_type", "start_time", "duration", "timezone", "settings" };
@@ -184,7 +185,7 @@ namespace DravoFen.Stubs
         {
             long id = nextMeetingId++;
             bool instant = (string)body["type"] == "1";
-            string now = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ");
+            string now = DateTime.UtcNow.ToString(TimeFormat);
             JObject meeting = new JObject
             {
                 ["uuid"] = Convert.ToBase64String(Guid.NewGuid().ToByteArray()),
@@ -226,9 +227,9 @@ namespace DravoFen.Stubs
             return DateTime.Parse((string)meeting.Data["start_time"], CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
 
-        private static string End(Meeting meeting)
+        private static DateTime End(Meeting meeting)
         {
-            return Start(meeting).AddMinutes((int)meeting.Data["duration"]).ToString("yyyy-MM-ddTHH:mm:ssZ");
+            return Start(meeting).AddMinutes((int)meeting.Data["duration"]);
         }
 
         // Meetings that have ended and started on a day from..to, of one host or of the whole account.
@@ -237,7 +238,7 @@ namespace DravoFen.Stubs
             DateTime from = DateTime.ParseExact(query["from"], "yyyy-MM-dd", CultureInfo.InvariantCulture);
             DateTime to = DateTime.ParseExact(query["to"], "yyyy-MM-dd", CultureInfo.InvariantCulture).AddDays(1);
             return Meetings.Values.Where(m => Start(m) >= from && Start(m) < to
-                && Start(m).AddMinutes((int)m.Data["duration"]) < DateTime.UtcNow
+                && End(m) < DateTime.UtcNow
                 && (host == null || (string)m.Data["host_id"] == (string)host["id"]));
         }
 
@@ -252,7 +253,7 @@ namespace DravoFen.Stubs
                 ["host"] = host["first_name"] + " " + host["last_name"],
                 ["email"] = host["email"],
                 ["start_time"] = meeting.Data["start_time"],
-                ["end_time"] = End(meeting),
+                ["end_time"] = End(meeting).ToString(TimeFormat),
                 ["duration"] = meeting.Data["duration"],
                 ["participants"] = meeting.Participants.Count
             };
@@ -266,7 +267,7 @@ namespace DravoFen.Stubs
                 ["id"] = meeting.Data["id"],
                 ["topic"] = meeting.Data["topic"],
                 ["start_time"] = meeting.Data["start_time"],
-                ["end_time"] = End(meeting),
+                ["end_time"] = End(meeting).ToString(TimeFormat),
                 ["duration"] = meeting.Data["duration"],
                 ["participants"] = new JArray(meeting.Participants)
             };
