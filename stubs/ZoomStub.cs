@@ -146,7 +146,7 @@ namespace DravoFen.Stubs
                 byte[] hash = HMACSHA256.HashData(Encoding.UTF8.GetBytes(apiSecret), Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]));
                 if (Base64Url(hash) != parts[2])
                     return false;
-                JObject payload = JObject.Parse(Encoding.UTF8.GetString(Convert.FromBase64String(parts[1].Replace("_", "/").Replace("-", "+"))));
+                JObject payload = JObject.Parse(Encoding.UTF8.GetString(System.Buffers.Text.Base64Url.DecodeFromChars(parts[1])));
                 return (string)payload["iss"] == apiKey && (long)payload["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             }
             catch (Exception)
@@ -157,12 +157,12 @@ namespace DravoFen.Stubs
 
         private static string Base64Url(byte[] bytes)
         {
-            return Convert.ToBase64String(bytes).Replace("/", "_").Replace("+", "-");
+            return Convert.ToBase64String(bytes).Replace("/", "_").Replace("+", "-").TrimEnd('=');
         }
 
         private static string NewUserId()
         {
-            return Base64Url(RandomNumberGenerator.GetBytes(16)).Replace("_", "").Replace("-", "").TrimEnd('=');
+            return Base64Url(RandomNumberGenerator.GetBytes(16)).Replace("_", "").Replace("-", "");
         }
 
         private JObject FindUser(string user)

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Security.Cryptography;
 using System.Text;
 using System.Xml;
 using Newtonsoft.Json.Linq;
@@ -12,7 +13,12 @@ namespace DravoFen.Tests
     {
         private static string Decode(string part)
         {
-            return Encoding.UTF8.GetString(Convert.FromBase64String(part.Replace("_", "/").Replace("-", "+")));
+            return Encoding.UTF8.GetString(System.Buffers.Text.Base64Url.DecodeFromChars(part));
+        }
+
+        private static string Encode(byte[] bytes)
+        {
+            return System.Buffers.Text.Base64Url.EncodeToString(bytes);
         }
 
         [Fact]
@@ -23,6 +29,7 @@ namespace DravoFen.Tests
             string[] parts = token.Split('.');
 
             Assert.Equal(3, parts.Length);
+            Assert.DoesNotContain("=", token);
             JObject header = JObject.Parse(Decode(parts[0]));
             Assert.Equal("HS256", (string)header["alg"]);
             Assert.Equal("JWT", (string)header["typ"]);
@@ -35,6 +42,9 @@ namespace DravoFen.Tests
             string otherPayload = Convert.ToBase64String(Encoding.UTF8.GetBytes("{\"iss\":\"key2\",\"exp\":" + payload["exp"] + "}"));
             Assert.False(generator.IsValidToken(parts[0] + "." + otherPayload + "." + parts[2]));
             Assert.False(generator.IsValidToken(parts[0] + "." + parts[1]));
+
+            string expired = parts[0] + "." + Encode(Encoding.UTF8.GetBytes("{\"iss\":\"key1\",\"exp\":" + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60) + "}"));
+            Assert.False(generator.IsValidToken(expired + "." + Encode(HMACSHA256.HashData(Encoding.UTF8.GetBytes("secret1"), Encoding.UTF8.GetBytes(expired)))));
         }
 
         [Fact]

@@ -27,14 +27,15 @@ namespace DravoFen
             }
         }
 
-        // store payload so it doesn’t get regenerated for validation
+        // store payload so it doesn’t get regenerated for validation, until it has less than an hour left
         private string _payload { get; set; }
+        private long _payloadExp { get; set; }
 
         private string Payload
         {
             get
             {
-                if (string.IsNullOrEmpty(_payload))
+                if (string.IsNullOrEmpty(_payload) || _payloadExp <= GetUnixTimeStamp(1))
                 {
                     _payload = GetPayload();
                 }
@@ -72,8 +73,9 @@ namespace DravoFen
                     string signature = tokenSegements[2];
 
                     string HMAC = GetHMAC256Signature(encodedToken, this.apiSecret);
+                    JWTPayload payload = JsonConvert.DeserializeObject<JWTPayload>(encoding.GetString(System.Buffers.Text.Base64Url.DecodeFromChars(tokenSegements[1])));
 
-                    return signature == HMAC;
+                    return signature == HMAC && payload.exp > GetUnixTimeStamp(0);
                 }
             }
             catch (Exception)
@@ -114,7 +116,7 @@ namespace DravoFen
             JWTPayload payload = new JWTPayload()
             {
                 iss = apiKey,
-                exp = GetUnixTimeStamp()
+                exp = _payloadExp = GetUnixTimeStamp()
             };
 
             string json = JsonConvert.SerializeObject(payload);
@@ -142,7 +144,7 @@ namespace DravoFen
 
         private string ByteToBase64String(byte[] bytes)
         {
-            return Convert.ToBase64String(bytes).Replace("/", "_").Replace("+", "-");
+            return Convert.ToBase64String(bytes).Replace("/", "_").Replace("+", "-").TrimEnd('=');
         }
 
         // Supporting classes
