@@ -55,8 +55,8 @@ namespace DravoFen
 
             
            string xml =
-                    "<?xml version=\"1.0\" encoding=\"ISO-8859-1\"?>"+
-                    "<serv:message xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">" +
+                    "<?xml version=\"1.0\" encoding=\"UTF-8\"?>"+
+                    "<serv:message xmlns:serv=\"http://www.webex.com/schemas/2002/06/service\" xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\">" +
                         "<header>" + _securityContext + "</header>" +
                         "<body>" +
                             "<bodyContent xsi:type=\"java:com.webex.service.binding.meeting.CreateMeeting\">" +
@@ -100,8 +100,8 @@ namespace DravoFen
 
                 string XMLServiceInput = XMLMessage;
 
-                // Create an ASCII character encoding string object
-                System.Text.ASCIIEncoding encoding = new System.Text.ASCIIEncoding();
+                // Create a UTF-8 character encoding string object, the encoding the message declares
+                System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
                 // Convert the message into a byte array
                 byte[] postData = encoding.GetBytes(XMLServiceInput);
@@ -143,7 +143,7 @@ namespace DravoFen
 
             public WebExDateTime(DateTime datetime)
             {
-                this.Datetime = datetime.ToString("MM/dd/yyyy HH:mm:ss");
+                this.Datetime = datetime.ToString("MM/dd/yyyy HH:mm:ss", System.Globalization.CultureInfo.InvariantCulture);
 
             }
 

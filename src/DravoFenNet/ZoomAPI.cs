@@ -149,7 +149,7 @@ namespace DravoFen
 
             public ZoomDateTime(DateTime datetime)
             {
-                Datetime = datetime.ToString("yyyy-MM-ddTHH:mm:00Z");
+                Datetime = datetime.ToString("yyyy-MM-ddTHH:mm:00Z", System.Globalization.CultureInfo.InvariantCulture);
             }
 
             public ZoomDateTime()

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Net;
 using System.Net.Sockets;
 using DravoFen.Stubs;
@@ -42,6 +43,21 @@ namespace DravoFen.Tests
         public void Dispose()
         {
             Server.Stop();
+        }
+
+        // Runs the action with the current culture set to the one named, as on a user's machine of that language.
+        public static void InCulture(string name, Action action)
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(name);
+            try
+            {
+                action();
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
     }
 }

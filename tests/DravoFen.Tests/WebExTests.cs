@@ -23,7 +23,7 @@ namespace DravoFen.Tests
         private static MeetingInfo Meeting()
         {
             MeetingInfo meeting = new MeetingInfo { meetingName = "Kick-off", meetingPassword = "pw1", agenda = "Plans", maxusernumber = 10 };
-            meeting.attendeeList = new[] { new MeetingInfo.attendee { name = "Ann", emailaddress = "ann@webex.test" }, new MeetingInfo.attendee { name = "Ben", emailaddress = "" } };
+            meeting.attendeeList = new[] { new MeetingInfo.attendee { name = "Zdeněk", emailaddress = "zdenek@webex.test" }, new MeetingInfo.attendee { name = "Ben", emailaddress = "" } };
             meeting.schedule.startDateTime = new WebExAPI.WebExDateTime(new DateTime(2027, 4, 5, 10, 30, 0));
             meeting.schedule.openTime = MeetingInfo.Schedule.OpenTime.Ten_Minutes;
             meeting.schedule.duration = 45;
@@ -34,11 +34,12 @@ namespace DravoFen.Tests
         [Fact]
         public void CreateMeeting_WithAttendees_GivesAMeetingKey()
         {
-            XmlDocument reply = Connect("webexpass").createMeeting(Meeting());
+            XmlDocument reply = null;
+            StandIn.InCulture("de-DE", () => reply = Connect("webexpass").createMeeting(Meeting()));
 
             Assert.Equal("SUCCESS", reply.GetElementsByTagName("serv:result")[0].InnerText);
             WebExStub.Meeting kept = standIn.Server.WebEx.Meetings[reply.GetElementsByTagName("meet:meetingkey")[0].InnerText];
-            Assert.Equal(new[] { new[] { "Ann", "ann@webex.test" } }, kept.Attendees);
+            Assert.Equal(new[] { new[] { "Zdeněk", "zdenek@webex.test" } }, kept.Attendees);
             Assert.Equal(new DateTime(2027, 4, 5, 10, 30, 0), kept.StartDate);
             Assert.Equal("25", kept.TimeZoneID);
             Assert.Equal(600, kept.OpenTime);

@@ -52,7 +52,7 @@ namespace DravoFen.Tests
             ZoomAPI.CreateMeetingResponse meeting = Schedule("Review", DateTime.UtcNow.AddDays(1), 30);
             DateTime moved = new DateTime(2027, 2, 3, 14, 30, 0, DateTimeKind.Utc);
 
-            zoom.Meeting_Update_Scheduled(meeting.Id, "Review", "pw1", ZoomAPI.StartType.Video, moved, 45, ZoomAPI.TimeZone.GMT_00_00, true);
+            StandIn.InCulture("da-DK", () => zoom.Meeting_Update_Scheduled(meeting.Id, "Review", "pw1", ZoomAPI.StartType.Video, moved, 45, ZoomAPI.TimeZone.GMT_00_00, true));
 
             ZoomAPI.Meeting info = Assert.Single(zoom.Meeting_Info(meeting.Id).Meetings);
             Assert.Equal(meeting.Id, info.id);
