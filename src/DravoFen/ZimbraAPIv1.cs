@@ -7,6 +7,7 @@ using System.Net;
 using System.IO;
 using System.Net.Sockets;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Security.Cryptography;
 
 namespace DravoFen
@@ -134,7 +135,7 @@ namespace DravoFen
             public string Datetime;
             public ZimbraDateTime(DateTime datetime)
             {
-                Datetime = datetime.ToString(@"yyyyMMddTHHmm00");
+                Datetime = datetime.ToString(@"yyyyMMddTHHmm00", CultureInfo.InvariantCulture);
             }
             public ZimbraDateTime()
             {
@@ -286,12 +287,12 @@ namespace DravoFen
         }
         private void WebClientUploadProgressChanged(object sender, UploadProgressChangedEventArgs e)
         {
-            AsyncUploadProgressChanged(e.ProgressPercentage);
+            AsyncUploadProgressChanged?.Invoke(e.ProgressPercentage);
         }
         public event AsyncUploadCompletedEventHandler AsyncUploadCompleted;
         private void WebClientUploadCompleted(object sender, UploadFileCompletedEventArgs e)
         {
-            string s = System.Text.Encoding.UTF8.GetString(e.Result);
+            string s = e.Error == null ? System.Text.Encoding.UTF8.GetString(e.Result) : "";
 
             bool Success = false;
             string[] SplitResult = s.Split(',');
@@ -301,14 +302,14 @@ namespace DravoFen
                 x++;
                 if (var.Trim() == "'null'")
                 {
-                    AsyncUploadCompleted(SplitResult[x].Split('\'')[1]);
+                    AsyncUploadCompleted?.Invoke(SplitResult[x].Split('\'')[1]);
                     Success = true;
                     break;
                 }
             }
             if (!Success)
             {
-                AsyncUploadCompleted("Error");
+                AsyncUploadCompleted?.Invoke("Error");
             }
 
         }
@@ -332,7 +333,7 @@ namespace DravoFen
             string AttachmentsSOAPBlock = "<attach aid=\"";
 
             bool haveattachment = false;
-            foreach (string fileId in emailMessage.attachmentIds)
+            foreach (string fileId in emailMessage.attachmentIds ?? new string[0])
             {
                 if (!(fileId == "" || fileId == null))
                 {
@@ -539,7 +540,7 @@ namespace DravoFen
             string AttachmentsSOAPBlock = "<attach aid=\"";
 
             bool haveattachment = false;
-            foreach (string fileId in emailMessage.attachmentIds)
+            foreach (string fileId in emailMessage.attachmentIds ?? new string[0])
             {
                 if (!(fileId == "" || fileId == null))
                 {
@@ -699,7 +700,7 @@ namespace DravoFen
             {
                 XmlNode childNode = (XmlNode)node;
 
-                if (groupMembersId.Contains(childNode.Attributes["id"].InnerText))
+                if ((";" + groupMembersId).Contains(";" + childNode.Attributes["id"].InnerText + ";"))
                 {
                     foreach (XmlNode childnodes in childNode.ChildNodes)
                     {
@@ -758,9 +759,9 @@ namespace DravoFen
             public string TimeInMSEC_FromEpoch(DateTime datetime)
             {
                 DateTime d1;
-                DateTime.TryParse("1/1/1970", out d1);
+                DateTime.TryParse("1/1/1970", CultureInfo.InvariantCulture, DateTimeStyles.None, out d1);
                 long t1;
-                long.TryParse((datetime.Subtract(d1).TotalMilliseconds).ToString(), out t1);
+                t1 = (long)datetime.Subtract(d1).TotalMilliseconds;
                 return t1.ToString();
             }
             public static bool IsUrlAlive(string aUrl, int aTimeoutSeconds)

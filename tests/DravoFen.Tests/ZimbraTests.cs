@@ -87,6 +87,7 @@ namespace DravoFen.Tests
 
             Assert.False(zimbra.send_Email(Message(new[] { "no-such-upload" }, new Email { address = "bob@mail.test" }), alice));
             Assert.False(zimbra.send_Email(Message(new string[0]), alice));
+            Assert.True(zimbra.send_Email(Message(null, new Email { address = "bob@mail.test" }), alice));
         }
 
         [Fact]
@@ -109,11 +110,31 @@ namespace DravoFen.Tests
         }
 
         [Fact]
+        public void UploadFileAsync_WithOnlyACompletedHandler_GivesTheIdOrError()
+        {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "async upload");
+            ZimbraAPI unreachable = new ZimbraAPI("http://127.0.0.1:1/", "http://127.0.0.1:1/");
+            CountdownEvent done = new CountdownEvent(2);
+            string[] fileIds = new string[2];
+            zimbra.AsyncUploadCompleted += id => { fileIds[0] = id; done.Signal(); };
+            unreachable.AsyncUploadCompleted += id => { fileIds[1] = id; done.Signal(); };
+
+            zimbra.upload_FileAsync(path, SignIn("alice@mail.test"));
+            unreachable.upload_FileAsync(path, SignIn("alice@mail.test"));
+
+            Assert.True(done.Wait(TimeSpan.FromSeconds(20)));
+            File.Delete(path);
+            Assert.True(standIn.Server.Zimbra.Uploads.ContainsKey(fileIds[0]));
+            Assert.Equal("Error", fileIds[1]);
+        }
+
+        [Fact]
         public void SaveDraft_ReturnsThePreAuthLinkToTheDraft()
         {
             ZimbraAPI.authTokenInfo alice = SignIn("alice@mail.test");
 
-            string link = zimbra.save_Draft(Message(new string[0], new Email { address = "bob@mail.test" }), alice);
+            string link = zimbra.save_Draft(Message(null, new Email { address = "bob@mail.test" }), alice);
 
             int draftId = standIn.Server.Zimbra.Accounts["alice@mail.test"].Drafts.Last().Id;
             Assert.Equal(standIn.Address + "service/preauth?isredirect=1&redirectURL=/?id=" + draftId + "&authtoken=" + alice.authToken, link);
@@ -140,13 +161,24 @@ namespace DravoFen.Tests
             ZimbraAPI.authTokenInfo dave = SignIn("dave@mail.test");
             zimbra.create_UserContact(new ZimbraAPI.ContactInfo { firstname = "Gina", lastname = "Gray", email = "gina@mail.test" }, dave);
             zimbra.create_UserContact(new ZimbraAPI.ContactInfo { firstname = "Hugo", lastname = "Hall", email = "hugo@mail.test" }, dave);
-            string members = string.Concat(zimbra.get_UserContacts(dave).Select(c => "<m type=\"C\" value=\"acct:" + c.contactid + "\"/>"));
-            zimbra.HelperMethods.POST_SOAP(zimbra.HelperMethods.buildSOAPEnvelope("<CreateContactRequest xmlns=\"urn:zimbraMail\"><cn><a n=\"nickname\">Team</a><a n=\"type\">group</a>" + members + "</cn></CreateContactRequest>", dave));
+            ZimbraAPI.ContactInfo[] contacts = zimbra.get_UserContacts(dave).ToArray();
+            CreateGroup("Team", dave, contacts.Select(c => "acct:" + c.contactid).ToArray());
+            // Hugo and a contact of another account whose id starts with Gina's
+            CreateGroup("Pair", dave, "acct:" + contacts[1].contactid, "other:" + contacts[0].contactid + "0");
 
             Email[] team = zimbra.get_emailListFromGroup("Team", dave);
             Email[] all = zimbra.HelperMethods.merge_emailLists(team, new[] { new Email { address = "ivy@mail.test" } });
 
             Assert.Equal(new[] { "gina@mail.test", "hugo@mail.test", "ivy@mail.test" }, all.Select(e => e.address).OrderBy(a => a));
+            string[] pair = zimbra.get_emailListFromGroup("Pair", dave).Select(e => e.address).ToArray();
+            Assert.Contains("hugo@mail.test", pair);
+            Assert.DoesNotContain("gina@mail.test", pair);
+        }
+
+        private void CreateGroup(string name, ZimbraAPI.authTokenInfo owner, params string[] members)
+        {
+            string memberElements = string.Concat(members.Select(m => "<m type=\"C\" value=\"" + m + "\"/>"));
+            zimbra.HelperMethods.POST_SOAP(zimbra.HelperMethods.buildSOAPEnvelope("<CreateContactRequest xmlns=\"urn:zimbraMail\"><cn><a n=\"nickname\">" + name + "</a><a n=\"type\">group</a>" + memberElements + "</cn></CreateContactRequest>", owner));
         }
 
         [Fact]
@@ -162,6 +194,14 @@ namespace DravoFen.Tests
             XmlNodeList firstWeek = zimbra.get_CalendarAppointments(carol, day.AddDays(-1), day.AddDays(1)).GetElementsByTagName("appt");
             Assert.Equal(new[] { "Planning", "Review" }, all.Cast<XmlElement>().Select(a => a.GetAttribute("name")));
             Assert.Equal("Planning", Assert.Single(firstWeek.Cast<XmlElement>()).GetAttribute("name"));
+
+            XmlNodeList thirdWeek = null;
+            StandIn.InCulture("th-TH", () =>
+            {
+                zimbra.create_CalendarAppointment(Meeting("Retro", day.AddDays(14)), carol);
+                thirdWeek = zimbra.get_CalendarAppointments(carol, day.AddDays(13).AddTicks(5000), day.AddDays(15).AddTicks(5000)).GetElementsByTagName("appt");
+            });
+            Assert.Equal("Retro", Assert.Single(thirdWeek.Cast<XmlElement>()).GetAttribute("name"));
         }
 
         [Fact]
