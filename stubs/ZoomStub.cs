@@ -2,6 +2,7 @@
 // It is not Zoom: the account's users and meetings are kept in memory; requests are JSON, replies are XML made from
 // JSON with JsonConvert.DeserializeXmlNode, so each array item is one element named after its key.
 using System;
+using System.Buffers.Text;
 using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.Globalization;
@@ -144,9 +145,9 @@ namespace DravoFen.Stubs
                 if (parts.Length != 3)
                     return false;
                 byte[] hash = HMACSHA256.HashData(Encoding.UTF8.GetBytes(apiSecret), Encoding.UTF8.GetBytes(parts[0] + "." + parts[1]));
-                if (Base64Url(hash) != parts[2])
+                if (Base64Url.EncodeToString(hash) != parts[2])
                     return false;
-                JObject payload = JObject.Parse(Encoding.UTF8.GetString(System.Buffers.Text.Base64Url.DecodeFromChars(parts[1])));
+                JObject payload = JObject.Parse(Encoding.UTF8.GetString(Base64Url.DecodeFromChars(parts[1])));
                 return (string)payload["iss"] == apiKey && (long)payload["exp"] > DateTimeOffset.UtcNow.ToUnixTimeSeconds();
             }
             catch (Exception)
@@ -155,14 +156,9 @@ namespace DravoFen.Stubs
             }
         }
 
-        private static string Base64Url(byte[] bytes)
-        {
-            return Convert.ToBase64String(bytes).Replace("/", "_").Replace("+", "-").TrimEnd('=');
-        }
-
         private static string NewUserId()
         {
-            return Base64Url(RandomNumberGenerator.GetBytes(16)).Replace("_", "").Replace("-", "");
+            return Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16)).Replace("_", "").Replace("-", "");
         }
 
         private JObject FindUser(string user)

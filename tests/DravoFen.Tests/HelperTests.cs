@@ -1,4 +1,5 @@
 using System;
+using System.Buffers.Text;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
@@ -13,12 +14,7 @@ namespace DravoFen.Tests
     {
         private static string Decode(string part)
         {
-            return Encoding.UTF8.GetString(System.Buffers.Text.Base64Url.DecodeFromChars(part));
-        }
-
-        private static string Encode(byte[] bytes)
-        {
-            return System.Buffers.Text.Base64Url.EncodeToString(bytes);
+            return Encoding.UTF8.GetString(Base64Url.DecodeFromChars(part));
         }
 
         [Fact]
@@ -43,8 +39,8 @@ namespace DravoFen.Tests
             Assert.False(generator.IsValidToken(parts[0] + "." + otherPayload + "." + parts[2]));
             Assert.False(generator.IsValidToken(parts[0] + "." + parts[1]));
 
-            string expired = parts[0] + "." + Encode(Encoding.UTF8.GetBytes("{\"iss\":\"key1\",\"exp\":" + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60) + "}"));
-            Assert.False(generator.IsValidToken(expired + "." + Encode(HMACSHA256.HashData(Encoding.UTF8.GetBytes("secret1"), Encoding.UTF8.GetBytes(expired)))));
+            string expired = parts[0] + "." + Base64Url.EncodeToString(Encoding.UTF8.GetBytes("{\"iss\":\"key1\",\"exp\":" + (DateTimeOffset.UtcNow.ToUnixTimeSeconds() - 60) + "}"));
+            Assert.False(generator.IsValidToken(expired + "." + Base64Url.EncodeToString(HMACSHA256.HashData(Encoding.UTF8.GetBytes("secret1"), Encoding.UTF8.GetBytes(expired)))));
         }
 
         [Fact]
