@@ -469,16 +469,16 @@ namespace DravoFen
         public ZoomAPI.UserResponse User_Create_Auto(UserType userType)
         {
             #region get last emailaddress to emulate the user domain name
-            string getUserDomain = "";
+            string userDomain = "";
             ZoomAPI.UsersResponse existingUserList = this.User_List();
 
             foreach (UserResponse testuser in existingUserList.Users)
             {
-                if (string.IsNullOrEmpty(getUserDomain))
+                if (string.IsNullOrEmpty(userDomain))
                 {
                     if (testuser.Email.Contains("@"))
                     {
-                        getUserDomain = testuser.Email.Split('@')[1];
+                        userDomain = testuser.Email.Split('@')[1];
                         //we have the user domain name
                         break;
                     }
@@ -486,7 +486,7 @@ namespace DravoFen
             }
             #endregion
             #region build the new user infomation
-            string generatedEmail = "soe-" + Guid.NewGuid().ToString("N") + "@" + getUserDomain;
+            string generatedEmail = "soe-" + Guid.NewGuid().ToString("N") + "@" + userDomain;
             string temppassword = Guid.NewGuid().ToString("N");
 
             #endregion
@@ -659,38 +659,38 @@ namespace DravoFen
             ListReportMeetingResponse listMeetingResponse = new ListReportMeetingResponse();
             List<ReportMeeting> meetings = new List<ReportMeeting>();
 
-            XmlNodeList users = xdocResponse.GetElementsByTagName("meetings");
+            XmlNodeList meetingNodes = xdocResponse.GetElementsByTagName("meetings");
             ReportMeeting newMeeting;
-            foreach (XmlNode user in users)
+            foreach (XmlNode meetingNode in meetingNodes)
             {
                 newMeeting = new ReportMeeting();
-                if (user != null)
+                if (meetingNode != null)
                 {
-                    XmlDocument xdocUserInfo = XML_and_Enum_Helpers.StringToXML(user.InnerXml);
+                    XmlDocument xdocMeetingInfo = XML_and_Enum_Helpers.StringToXML(meetingNode.InnerXml);
 
-                    XmlNodeList start_time = xdocUserInfo.GetElementsByTagName("start_time");
+                    XmlNodeList start_time = xdocMeetingInfo.GetElementsByTagName("start_time");
                     if (start_time[0] != null)
                         newMeeting.start_time = start_time[0].InnerXml;
 
-                    XmlNodeList end_time = xdocUserInfo.GetElementsByTagName("end_time");
+                    XmlNodeList end_time = xdocMeetingInfo.GetElementsByTagName("end_time");
                     if (end_time[0] != null)
                         newMeeting.end_time = end_time[0].InnerXml;
 
-                    XmlNodeList duration = xdocUserInfo.GetElementsByTagName("duration");
+                    XmlNodeList duration = xdocMeetingInfo.GetElementsByTagName("duration");
                     if (duration[0] != null)
                         newMeeting.duration = duration[0].InnerXml;
 
-                    XmlNodeList id = xdocUserInfo.GetElementsByTagName("id");
+                    XmlNodeList id = xdocMeetingInfo.GetElementsByTagName("id");
                     if (id[0] != null)
                         newMeeting.id = id[0].InnerXml;
 
-                    XmlNodeList participants = xdocUserInfo.GetElementsByTagName("participants");
+                    XmlNodeList participants = xdocMeetingInfo.GetElementsByTagName("participants");
 
 
                     if (participants[0] != null)
                         newMeeting.participants = participants[0].InnerXml;
 
-                    XmlNodeList email = xdocUserInfo.GetElementsByTagName("email");
+                    XmlNodeList email = xdocMeetingInfo.GetElementsByTagName("email");
                     if (email[0] != null)
                         newMeeting.email = email[0].InnerXml;
                 }
@@ -725,36 +725,36 @@ namespace DravoFen
             ListReportMeetingResponse listMeetingResponse = new ListReportMeetingResponse();
             List<ReportMeeting> meetings = new List<ReportMeeting>();
 
-            XmlNodeList users = xdocResponse.GetElementsByTagName("meetings");
+            XmlNodeList meetingNodes = xdocResponse.GetElementsByTagName("meetings");
             ReportMeeting newMeeting;
-            foreach (XmlNode user in users)
+            foreach (XmlNode meetingNode in meetingNodes)
             {
                 newMeeting = new ReportMeeting();
-                if (user != null)
+                if (meetingNode != null)
                 {
-                    XmlDocument xdocUserInfo = XML_and_Enum_Helpers.StringToXML(user.InnerXml);
+                    XmlDocument xdocMeetingInfo = XML_and_Enum_Helpers.StringToXML(meetingNode.InnerXml);
 
-                    XmlNodeList start_time = xdocUserInfo.GetElementsByTagName("start_time");
+                    XmlNodeList start_time = xdocMeetingInfo.GetElementsByTagName("start_time");
                     if (start_time[0] != null)
                         newMeeting.start_time = start_time[0].InnerXml;
 
-                    XmlNodeList end_time = xdocUserInfo.GetElementsByTagName("end_time");
+                    XmlNodeList end_time = xdocMeetingInfo.GetElementsByTagName("end_time");
                     if (end_time[0] != null)
                         newMeeting.end_time = end_time[0].InnerXml;
 
-                    XmlNodeList topic = xdocUserInfo.GetElementsByTagName("topic");
+                    XmlNodeList topic = xdocMeetingInfo.GetElementsByTagName("topic");
                     if (topic[0] != null)
                         newMeeting.topic = topic[0].InnerXml;
 
-                    XmlNodeList duration = xdocUserInfo.GetElementsByTagName("duration");
+                    XmlNodeList duration = xdocMeetingInfo.GetElementsByTagName("duration");
                     if (duration[0] != null)
                         newMeeting.duration = duration[0].InnerXml;
 
-                    XmlNodeList id = xdocUserInfo.GetElementsByTagName("id");
+                    XmlNodeList id = xdocMeetingInfo.GetElementsByTagName("id");
                     if (id[0] != null)
                         newMeeting.id = id[0].InnerXml;
 
-                    XmlNodeList participants = xdocUserInfo.GetElementsByTagName("participants");
+                    XmlNodeList participants = xdocMeetingInfo.GetElementsByTagName("participants");
                     newMeeting.participants = participants.Count.ToString();
                 }
                 meetings.Add(newMeeting);
@@ -773,37 +773,34 @@ namespace DravoFen
         public ZoomAPI.ListMeetingResponse Meeting_Info(string meetingID)
         {
 
-            string reportParamters = "";
-
             string requestURI = _apiInfo.apiSite + "/v2/meetings/"
                 + meetingID
                 + "?"
                 + "access_token="
-                + new ZoomJWTGenerator(this._apiInfo.apiKey, this._apiInfo.apiSecret).GetToken()
-                + reportParamters;
+                + new ZoomJWTGenerator(this._apiInfo.apiKey, this._apiInfo.apiSecret).GetToken();
             XmlDocument xdocResponse = getZoomResponse_v2(requestURI, RequestMethodVerb.GET, "");
 
             ListMeetingResponse listMeetingResponse = new ListMeetingResponse();
             List<Meeting> meetings = new List<Meeting>();
 
-            XmlNodeList users = xdocResponse.GetElementsByTagName("meeting");
+            XmlNodeList meetingNodes = xdocResponse.GetElementsByTagName("meeting");
             Meeting newMeeting;
-            foreach (XmlNode user in users)
+            foreach (XmlNode meetingNode in meetingNodes)
             {
                 newMeeting = new Meeting();
-                if (user != null)
+                if (meetingNode != null)
                 {
-                    XmlDocument xdocUserInfo = XML_and_Enum_Helpers.StringToXML(user.InnerXml);
+                    XmlDocument xdocMeetingInfo = XML_and_Enum_Helpers.StringToXML(meetingNode.InnerXml);
 
-                    XmlNodeList start_time = xdocUserInfo.GetElementsByTagName("start_time");
+                    XmlNodeList start_time = xdocMeetingInfo.GetElementsByTagName("start_time");
                     if (start_time[0] != null)
                         newMeeting.start_time = start_time[0].InnerXml;
 
-                    XmlNodeList duration = xdocUserInfo.GetElementsByTagName("duration");
+                    XmlNodeList duration = xdocMeetingInfo.GetElementsByTagName("duration");
                     if (duration[0] != null)
                         newMeeting.duration = duration[0].InnerXml;
 
-                    XmlNodeList id = xdocUserInfo.GetElementsByTagName("id");
+                    XmlNodeList id = xdocMeetingInfo.GetElementsByTagName("id");
                     if (id[0] != null)
                         newMeeting.id = id[0].InnerXml;   
                 }
@@ -836,24 +833,24 @@ namespace DravoFen
             ListMeetingResponse listMeetingResponse = new ListMeetingResponse();
             List<Meeting> meetings = new List<Meeting>();
 
-            XmlNodeList users = xdocResponse.GetElementsByTagName("meetings");
+            XmlNodeList meetingNodes = xdocResponse.GetElementsByTagName("meetings");
             Meeting newMeeting;
-            foreach (XmlNode user in users)
+            foreach (XmlNode meetingNode in meetingNodes)
             {
                 newMeeting = new Meeting();
-                if (user != null)
+                if (meetingNode != null)
                 {
-                    XmlDocument xdocUserInfo = XML_and_Enum_Helpers.StringToXML(user.InnerXml);
+                    XmlDocument xdocMeetingInfo = XML_and_Enum_Helpers.StringToXML(meetingNode.InnerXml);
 
-                    XmlNodeList start_time = xdocUserInfo.GetElementsByTagName("start_time");
+                    XmlNodeList start_time = xdocMeetingInfo.GetElementsByTagName("start_time");
                     if (start_time[0] != null)
                         newMeeting.start_time = start_time[0].InnerXml;
 
-                    XmlNodeList duration = xdocUserInfo.GetElementsByTagName("duration");
+                    XmlNodeList duration = xdocMeetingInfo.GetElementsByTagName("duration");
                     if (duration[0] != null)
                         newMeeting.duration = duration[0].InnerXml;
 
-                    XmlNodeList id = xdocUserInfo.GetElementsByTagName("id");
+                    XmlNodeList id = xdocMeetingInfo.GetElementsByTagName("id");
                     if (id[0] != null)
                         newMeeting.id = id[0].InnerXml;
                 }
@@ -888,14 +885,14 @@ namespace DravoFen
             UsersResponse usersResponse = new UsersResponse();
             List<UserResponse> users = new List<UserResponse>();
 
-            XmlNodeList uses = xdocResponse.GetElementsByTagName("users");
+            XmlNodeList userNodes = xdocResponse.GetElementsByTagName("users");
             UserResponse newUser;
-            foreach (XmlNode use in uses)
+            foreach (XmlNode userNode in userNodes)
             {
                 newUser = new UserResponse();
-                if (use != null)
+                if (userNode != null)
                 {
-                    XmlDocument xdocUserInfo = XML_and_Enum_Helpers.StringToXML(use.InnerXml);
+                    XmlDocument xdocUserInfo = XML_and_Enum_Helpers.StringToXML(userNode.InnerXml);
 
                     XmlNodeList id = xdocUserInfo.GetElementsByTagName("id");
                     if (id[0] != null)
