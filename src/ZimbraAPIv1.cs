@@ -139,7 +139,6 @@ namespace DravoFen
             }
             public ZimbraDateTime()
             {
-                return;
             }
         }
         #endregion
@@ -217,7 +216,6 @@ namespace DravoFen
 
         public authTokenInfo generate_AdminAuthToken(string user, string password)
         {
-            string CurrentTimeStamp = HelperMethods.generate_TimeStamp();
             string SOAPMessage = HelperMethods.buildSOAPEnvelope("<AuthRequest xmlns=\"urn:zimbraAdmin\"><name>" + XmlText(user) + "</name><password>" + XmlText(password) + "</password></AuthRequest>");
             XmlDocument responseDoc = HelperMethods.POST_SOAP(SOAPMessage);
 
@@ -246,14 +244,14 @@ namespace DravoFen
             ZimbraAuthCookie.Domain = "mailhost.example";
             ZimbraCookieContainer.Add(ZimbraAuthCookie);
             WebClientWithCookies ZimbraWebClient = new WebClientWithCookies(ZimbraCookieContainer);
-            byte[] bret = ZimbraWebClient.UploadFile(ZimbraWebAddress + "service/upload", filePath);
-            string s = System.Text.Encoding.UTF8.GetString(bret);
-            string[] SplitResult = s.Split(',');
+            byte[] responseBytes = ZimbraWebClient.UploadFile(ZimbraWebAddress + "service/upload", filePath);
+            string response = System.Text.Encoding.UTF8.GetString(responseBytes);
+            string[] SplitResult = response.Split(',');
             int x = 0;
-            foreach (string var in SplitResult)
+            foreach (string part in SplitResult)
             {
                 x++;
-                if (var.Trim() == "'null'")
+                if (part.Trim() == "'null'")
                 {
 
                     return SplitResult[x].Split('\'')[1];
@@ -292,15 +290,15 @@ namespace DravoFen
         public event AsyncUploadCompletedEventHandler AsyncUploadCompleted;
         private void WebClientUploadCompleted(object sender, UploadFileCompletedEventArgs e)
         {
-            string s = e.Error == null ? System.Text.Encoding.UTF8.GetString(e.Result) : "";
+            string response = e.Error == null ? System.Text.Encoding.UTF8.GetString(e.Result) : "";
 
             bool Success = false;
-            string[] SplitResult = s.Split(',');
+            string[] SplitResult = response.Split(',');
             int x = 0;
-            foreach (string var in SplitResult)
+            foreach (string part in SplitResult)
             {
                 x++;
-                if (var.Trim() == "'null'")
+                if (part.Trim() == "'null'")
                 {
                     AsyncUploadCompleted?.Invoke(SplitResult[x].Split('\'')[1]);
                     Success = true;
@@ -365,9 +363,9 @@ namespace DravoFen
             else
             {
                 responseNodes = responseDoc.GetElementsByTagName("m");
-                foreach (var node in responseNodes)
+                foreach (XmlNode node in responseNodes)
                 {
-                    existingid = ((XmlNode)node).Attributes["id"].InnerText;
+                    existingid = node.Attributes["id"].InnerText;
                 }
             }
             if (existingid != "")
@@ -465,7 +463,7 @@ namespace DravoFen
         private int matchContact(string sosrcsiteid, string sofldid, authTokenInfo AuthTokenInfo)
         {
             int contactId = 0;
-            IList<ContactInfo> contacts = (get_UserContacts(AuthTokenInfo));
+            IList<ContactInfo> contacts = get_UserContacts(AuthTokenInfo);
             foreach (ContactInfo c in contacts)
             {
 
@@ -644,16 +642,16 @@ namespace DravoFen
             XmlDocument XMLresponse = HelperMethods.POST_SOAP(SOAPMessage);
             XmlNodeList responseNodes;
             responseNodes = XMLresponse.GetElementsByTagName("SearchResponse");
-            string mores = "0";
+            string more = "0";
             foreach (XmlNode o in responseNodes)
             {
-                mores = o.Attributes["more"].InnerText;
+                more = o.Attributes["more"].InnerText;
                 break;
             }
-            if (mores == "1")
+            if (more == "1")
             {
-                XmlDocument xmlxmlObject = get_CalendarAppointments(AuthTokenInfo, FromDateTime, ToDateTime, offset + limit);
-                XMLresponse = XML_and_Enum_Helpers.mergeXML(xmlxmlObject, XMLresponse);
+                XmlDocument nextAppointments = get_CalendarAppointments(AuthTokenInfo, FromDateTime, ToDateTime, offset + limit);
+                XMLresponse = XML_and_Enum_Helpers.mergeXML(nextAppointments, XMLresponse);
 
             }
 
@@ -671,21 +669,18 @@ namespace DravoFen
             XmlDocument responseDoc = HelperMethods.POST_SOAP(SOAPMessage);
 
             XmlNodeList Nodesearch = responseDoc.GetElementsByTagName("cn");
-            foreach (object node2 in Nodesearch)
+            foreach (XmlNode node in Nodesearch)
             {
-                XmlNode node = (XmlNode)node2;
-
-
                 if (node.Attributes["fileAsStr"].InnerText == groupName)
                 {
-                    foreach (XmlNode childnodes in node.ChildNodes)
+                    foreach (XmlNode member in node.ChildNodes)
                     {
-                        if (childnodes.Name == "m")
+                        if (member.Name == "m")
                         {
-                            string[] splitId = childnodes.Attributes["value"].InnerText.Split(':');
+                            string[] splitId = member.Attributes["value"].InnerText.Split(':');
                             if (splitId.Length == 2)
                             {
-                                groupMembersId = childnodes.Attributes["value"].InnerText.Split(':')[1] + ";" + groupMembersId;
+                                groupMembersId = splitId[1] + ";" + groupMembersId;
                             }
                         }
                     }
@@ -696,19 +691,18 @@ namespace DravoFen
             }
             string[] emailList = new string[groupMembersId.Split(';').Length - 1];
             int i = 0;
-            foreach (object node in Nodesearch)
+            foreach (XmlNode contactNode in Nodesearch)
             {
-                XmlNode childNode = (XmlNode)node;
 
-                if ((";" + groupMembersId).Contains(";" + childNode.Attributes["id"].InnerText + ";"))
+                if ((";" + groupMembersId).Contains(";" + contactNode.Attributes["id"].InnerText + ";"))
                 {
-                    foreach (XmlNode childnodes in childNode.ChildNodes)
+                    foreach (XmlNode field in contactNode.ChildNodes)
                     {
 
 
-                        if (childnodes.Attributes["n"].InnerText == "email")
+                        if (field.Attributes["n"].InnerText == "email")
                         {
-                            emailList[i] = childnodes.InnerText;
+                            emailList[i] = field.InnerText;
                             i++;
                         }
 
@@ -758,11 +752,7 @@ namespace DravoFen
             #region Helper Methods
             public string TimeInMSEC_FromEpoch(DateTime datetime)
             {
-                DateTime d1;
-                DateTime.TryParse("1/1/1970", CultureInfo.InvariantCulture, DateTimeStyles.None, out d1);
-                long t1;
-                t1 = (long)datetime.Subtract(d1).TotalMilliseconds;
-                return t1.ToString();
+                return ((long)datetime.Subtract(DateTime.UnixEpoch).TotalMilliseconds).ToString();
             }
             public static bool IsUrlAlive(string aUrl, int aTimeoutSeconds)
             {
@@ -872,12 +862,10 @@ namespace DravoFen
             //Generate time stamp to avoid authentication failure.
             public string generate_TimeStamp()
             {
-                var dt = new DateTime(1970, 1, 1);
                 DateTime currentTime = DateTime.Now;
-                TimeSpan spanTime = new TimeSpan(currentTime.Ticks - dt.Ticks);
-                TimeSpan timestamp = TimeZone.CurrentTimeZone.GetUtcOffset(currentTime);
-                string timeScan = ((long)spanTime.TotalMilliseconds - (long)timestamp.TotalMilliseconds).ToString();
-                return timeScan;
+                TimeSpan spanTime = new TimeSpan(currentTime.Ticks - DateTime.UnixEpoch.Ticks);
+                TimeSpan utcOffset = TimeZone.CurrentTimeZone.GetUtcOffset(currentTime);
+                return ((long)spanTime.TotalMilliseconds - (long)utcOffset.TotalMilliseconds).ToString();
             }
             #endregion
         }
