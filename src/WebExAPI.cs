@@ -98,13 +98,11 @@ namespace DravoFen
                 //Create an HttpWebRequest object that references the XML Web service
                 HttpWebRequest xmlServiceRequest = (HttpWebRequest)WebRequest.Create(_siteInfo.XMLServiceURL);
 
-                string XMLServiceInput = XMLMessage;
-
                 // Create a UTF-8 character encoding string object, the encoding the message declares
                 System.Text.UTF8Encoding encoding = new System.Text.UTF8Encoding();
 
                 // Convert the message into a byte array
-                byte[] postData = encoding.GetBytes(XMLServiceInput);
+                byte[] postData = encoding.GetBytes(XMLMessage);
 
                 xmlServiceRequest.Method = "POST";
                 xmlServiceRequest.ContentLength = postData.Length;

@@ -37,33 +37,31 @@ namespace DravoFen
 
         public static XmlDocument StringToXML(string aString)
         {
-            XmlDocument xar;
+            XmlDocument xmlDocument;
             try
             {
-                xar = new XmlDocument();
-                xar.XmlResolver = null;
-                xar.LoadXml(aString);
-                return xar;
+                xmlDocument = new XmlDocument();
+                xmlDocument.XmlResolver = null;
+                xmlDocument.LoadXml(aString);
+                return xmlDocument;
             }
             catch (Exception e)
             {
-                xar = new XmlDocument();
-                return StringToXML2("<error>" + e.ToString() + "<errorMain>" + aString + "</errorMain></error>");
+                return ErrorStringToXML("<error>" + e.ToString() + "<errorMain>" + aString + "</errorMain></error>");
             }
         }
-        private static XmlDocument StringToXML2(string aString)
+        private static XmlDocument ErrorStringToXML(string aString)
         {
-            XmlDocument xar;
+            XmlDocument xmlDocument;
             try
             {
-                xar = new XmlDocument();
-                xar.XmlResolver = null;
-                xar.LoadXml(aString);
-                return xar;
+                xmlDocument = new XmlDocument();
+                xmlDocument.XmlResolver = null;
+                xmlDocument.LoadXml(aString);
+                return xmlDocument;
             }
             catch (Exception)
             {
-                xar = new XmlDocument();
                 return StringToXML("<error>Unknown Error.</error>");
             }
         }

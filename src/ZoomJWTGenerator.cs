@@ -128,12 +128,8 @@ namespace DravoFen
 
         private long GetUnixTimeStamp(int hours = 2)
         {
-            long unixTimestamp, unixStartTicks;
-            var start = new DateTime(1970, 1, 1);
-            unixStartTicks = start.Ticks;
             var date = DateTime.UtcNow.AddHours(hours);
-            unixTimestamp = (date.Ticks - unixStartTicks) / TimeSpan.TicksPerSecond;
-            return unixTimestamp;
+            return (date.Ticks - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerSecond;
         }
 
         private string StringToBase64String(string plainText)
