@@ -128,8 +128,7 @@ namespace DravoFen
 
         private long GetUnixTimeStamp(int hours = 2)
         {
-            var date = DateTime.UtcNow.AddHours(hours);
-            return (date.Ticks - DateTime.UnixEpoch.Ticks) / TimeSpan.TicksPerSecond;
+            return DateTimeOffset.UtcNow.AddHours(hours).ToUnixTimeSeconds();
         }
 
         private string StringToBase64String(string plainText)
@@ -140,7 +139,7 @@ namespace DravoFen
 
         private string ByteToBase64String(byte[] bytes)
         {
-            return Convert.ToBase64String(bytes).Replace("/", "_").Replace("+", "-").TrimEnd('=');
+            return System.Buffers.Text.Base64Url.EncodeToString(bytes);
         }
 
         // Supporting classes
