@@ -109,23 +109,24 @@ namespace DravoFen
                 xmlServiceRequest.ContentType = "application/x-www-form-urlencoded";
 
                 // Get the request stream from the WebMethod so you can write to it
-                Stream requestStream = xmlServiceRequest.GetRequestStream();
+                using Stream requestStream = xmlServiceRequest.GetRequestStream();
 
                 // Write post data to the request stream
                 requestStream.Write(postData, 0, postData.Length);
                 requestStream.Close();
 
                 // Create an HttpWebResponse object that represents the HTTP response to the XML Web service
-                HttpWebResponse xmlServiceResponse = (HttpWebResponse)xmlServiceRequest.GetResponse();
-                Stream streamResponse = xmlServiceResponse.GetResponseStream();
+                using HttpWebResponse xmlServiceResponse = (HttpWebResponse)xmlServiceRequest.GetResponse();
+                using Stream streamResponse = xmlServiceResponse.GetResponseStream();
 
-                StreamReader streamRead = new StreamReader(streamResponse);
+                using StreamReader streamRead = new StreamReader(streamResponse);
                 string XMLServiceResult = streamRead.ReadToEnd();
                 xmlDocument = XML_and_Enum_Helpers.StringToXML(XMLServiceResult);
 
             }
             catch (WebException ex)
             {
+                ex.Response?.Dispose();
                 xmlDocument = XML_and_Enum_Helpers.StringToXML(ex.ToString());
             }
 
