@@ -279,9 +279,9 @@ namespace DravoFen
             ZimbraAuthCookie.Domain = "mailhost.example";
             ZimbraCookieContainer.Add(ZimbraAuthCookie);
             WebClientWithCookies ZimbraWebClient = new WebClientWithCookies(ZimbraCookieContainer);
-            ZimbraWebClient.UploadFileAsync(new Uri(ZimbraWebAddress + "service/upload"), filePath);
             ZimbraWebClient.UploadProgressChanged += new UploadProgressChangedEventHandler(WebClientUploadProgressChanged);
             ZimbraWebClient.UploadFileCompleted += new UploadFileCompletedEventHandler(WebClientUploadCompleted);
+            ZimbraWebClient.UploadFileAsync(new Uri(ZimbraWebAddress + "service/upload"), filePath);
         }
         private void WebClientUploadProgressChanged(object sender, UploadProgressChangedEventArgs e)
         {
@@ -764,7 +764,7 @@ namespace DravoFen
                         request.Method = "HEAD";
                         request.Timeout = aTimeoutSeconds * 1000;
 
-                        var response = (HttpWebResponse)request.GetResponse();
+                        using var response = (HttpWebResponse)request.GetResponse();
 
                         return response.StatusCode == HttpStatusCode.OK;
                     }

@@ -129,6 +129,34 @@ namespace DravoFen.Tests
             Assert.Equal("Error", fileIds[1]);
         }
 
+        // Runs what is posted to it at once, so an upload that fails as it starts completes before upload_FileAsync returns.
+        private class InlineContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state)
+            {
+                callback(state);
+            }
+        }
+
+        [Fact]
+        public void UploadFileAsync_ThatFailsAtOnce_StillReportsError()
+        {
+            ZimbraAPI.authTokenInfo alice = SignIn("alice@mail.test");
+            string fileId = null;
+            zimbra.AsyncUploadCompleted += id => fileId = id;
+            SynchronizationContext context = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new InlineContext());
+            try
+            {
+                zimbra.upload_FileAsync(Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".missing"), alice);
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(context);
+            }
+            Assert.Equal("Error", fileId);
+        }
+
         [Fact]
         public void SaveDraft_ReturnsThePreAuthLinkToTheDraft()
         {
