@@ -1,4 +1,5 @@
     using System;
+using System.Security;
 using System.Xml;
 
 namespace DravoFen
@@ -47,7 +48,8 @@ namespace DravoFen
             }
             catch (Exception e)
             {
-                return ErrorStringToXML("<error>" + e.ToString() + "<errorMain>" + aString + "</errorMain></error>");
+                string error = "<error>" + SecurityElement.Escape(e.ToString()) + "<errorMain>";
+                return ErrorStringToXML(error + aString + "</errorMain></error>") ?? ErrorStringToXML(error + SecurityElement.Escape(aString) + "</errorMain></error>") ?? StringToXML("<error>Unknown Error.</error>");
             }
         }
         private static XmlDocument ErrorStringToXML(string aString)
@@ -62,7 +64,7 @@ namespace DravoFen
             }
             catch (Exception)
             {
-                return StringToXML("<error>Unknown Error.</error>");
+                return null;
             }
         }
 

@@ -65,6 +65,7 @@ namespace DravoFen.Tests
             XmlDocument twoRoots = XML_and_Enum_Helpers.StringToXML("<id>1</id><id>2</id>");
             Assert.Equal("error", twoRoots.DocumentElement.Name);
             Assert.Equal(new[] { "1", "2" }, twoRoots.GetElementsByTagName("id").Cast<XmlNode>().Select(n => n.InnerText));
+            Assert.Equal("a < b & c", XML_and_Enum_Helpers.StringToXML("a < b & c").GetElementsByTagName("errorMain")[0].InnerText);
 
             XmlDocument merged = XML_and_Enum_Helpers.mergeXML(XML_and_Enum_Helpers.StringToXML("<r><a>1</a></r>"), XML_and_Enum_Helpers.StringToXML("<s><b>2</b><c/></s>"));
             Assert.Equal("<r><a>1</a><b>2</b><c /></r>", XML_and_Enum_Helpers.XMLToString(merged));
